@@ -53,7 +53,7 @@ internal class Host : ServiceBase {
                 // so another program answering on that port is rejected. Any failure, such as a
                 // timeout, an exited process or denied MainModule access, falls to the catch and
                 // yields an empty string.
-                using(Process p=Process.GetProcessById(int.Parse(pid.Groups[1].Value))) { string expected=Path.Combine(Root(service),@"runtime\python.exe"); if(!string.Equals(p.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase)) return ""; }
+                using(Process p=Process.GetProcessById(int.Parse(pid.Groups[1].Value))) { string expected=Path.Combine(Root(service),"runtime","python.exe"); if(!string.Equals(p.MainModule.FileName,expected,StringComparison.OrdinalIgnoreCase)) return ""; }
             }
             return value;
         } catch(Exception){ return ""; }
@@ -74,11 +74,11 @@ internal class Host : ServiceBase {
     }
     internal static Process Launch(bool service){
         string home=Root(service), profile=Profile(service);
-        string args="-B -X utf8 "+Q(Path.Combine(home,@"app\yonet.py"))+" --no-browser --profile "+Q(profile);
+        string args="-B -X utf8 "+Q(Path.Combine(home,"app","yonet.py"))+" --no-browser --profile "+Q(profile);
         // Desktop mode passes the remembered source folder only if it still exists. Service mode
         // adds --service and redirects stdin so OnStop can send its stop command.
         if(service) args += " --service"; else { string source=TextFile(Path.Combine(profile,"source.txt")); if(source.Length>0 && Directory.Exists(source)) args += " --source " + Q(Path.GetFullPath(source).TrimEnd('\\')); }
-        return Process.Start(new ProcessStartInfo(Path.Combine(home,@"runtime\python.exe"),args){CreateNoWindow=true,UseShellExecute=false,WorkingDirectory=home,RedirectStandardInput=service});
+        return Process.Start(new ProcessStartInfo(Path.Combine(home,"runtime","python.exe"),args){CreateNoWindow=true,UseShellExecute=false,WorkingDirectory=home,RedirectStandardInput=service});
     }
     internal static string AwaitReady(bool service,Process process){
         // Polls Link up to 100 times with 120 ms pauses, about 12 seconds plus request time. It

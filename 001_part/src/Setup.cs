@@ -118,7 +118,7 @@ class Setup {
                 string target=Path.GetFullPath(Path.Combine(stage,entry.FullName));
                 // Rejects entries whose resolved path leaves the stage, such as a name starting
                 // with "..\", before anything is written outside it.
-                if(!target.StartsWith(stage+"\\",StringComparison.OrdinalIgnoreCase)) throw new Exception("Paket yolu geçersiz.");
+                if(!target.StartsWith(stage+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new Exception("Paket yolu geçersiz.");
                 Directory.CreateDirectory(Path.GetDirectoryName(target)); entry.ExtractToFile(target);
             }
             if(!File.Exists(Path.Combine(stage,Host.NameId+".build"))) throw new Exception("Paket eksik.");

@@ -119,7 +119,7 @@ class Host : ServiceBase
                 // access or an overflowing number falls to the catch.
                 using (var owner = Process.GetProcessById(int.Parse(pid.Groups[1].Value)))
                 {
-                    string expected = Path.Combine(Root(service), "runtime\\python.exe");
+                    string expected = Path.Combine(Root(service), "runtime", "python.exe");
                     string actual = owner.MainModule.FileName;
                     if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
                         return "";
@@ -159,7 +159,7 @@ class Host : ServiceBase
         string root = Root(service), profile = Profile(service);
         // -B stops Python writing bytecode and -X utf8 enables UTF-8 mode; --no-browser leaves
         // opening the browser to this launcher after verification.
-        string arguments = "-B -X utf8 " + Q(Path.Combine(root, "app\\yonet.py")) + " --no-browser --profile " + Q(profile);
+        string arguments = "-B -X utf8 " + Q(Path.Combine(root, "app", "yonet.py")) + " --no-browser --profile " + Q(profile);
         if (service) arguments += " --service";
         else
         {
@@ -169,7 +169,7 @@ class Host : ServiceBase
             if (userSource.Length > 0 && Directory.Exists(userSource))
                 arguments += " --source " + Q(Path.GetFullPath(userSource).TrimEnd('\\'));
         }
-        var start = new ProcessStartInfo(Path.Combine(root, "runtime\\python.exe"), arguments)
+        var start = new ProcessStartInfo(Path.Combine(root, "runtime", "python.exe"), arguments)
         {
             CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = root, RedirectStandardInput = service
         };
