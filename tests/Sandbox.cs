@@ -65,6 +65,8 @@ sealed class Sandbox : IDisposable
     public TcpListener TakePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, Port);
+        // The application's own connections may still wait out TIME_WAIT on the port.
+        listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
         return listener;
     }
