@@ -28,6 +28,14 @@ sealed class Sandbox : IDisposable
 
     public int Launcher(params string[] args) => Run(Path.Combine(Home, "CodeNestia.exe"), ["--no-browser", .. args]);
 
+    /// <summary>A folder that holds yonet.py, as --source asks.</summary>
+    public string SourceFolder()
+    {
+        string source = Directory.CreateDirectory(Path.Combine(Folder, "source")).FullName;
+        File.WriteAllText(Path.Combine(source, "yonet.py"), "");
+        return source;
+    }
+
     int Run(string program, string[] args)
     {
         var start = new ProcessStartInfo(Path.Combine(Repo, "stubs", "winfs")) { UseShellExecute = false };

@@ -5,8 +5,7 @@ public class SetupTests
     public void DesktopInstallStartsTheAppAndRemembersTheSource()
     {
         using var box = new Sandbox();
-        string source = Directory.CreateDirectory(Path.Combine(box.Folder, "source")).FullName;
-        File.WriteAllText(Path.Combine(source, "yonet.py"), "");
+        string source = box.SourceFolder();
 
         Assert.Equal(0, box.Setup("--source", source));
 
