@@ -18,10 +18,12 @@ sealed class Sandbox : IDisposable
     public string Data => Path.Combine(Folder, "data");
     public string Programs => Path.Combine(Data, "Programs");
     public string Home => Path.Combine(Programs, "CodeNestia");
-    public string SessionFile => Path.Combine(Data, "CodeNestia", "Desktop", "oturum.txt");
-    public string ErrorFile => Path.Combine(Folder, "tmp", "CodeNestia-setup-error.txt");
+    public string Profile => Path.Combine(Data, "CodeNestia", "Desktop");
+    public string SessionFile => Path.Combine(Profile, "oturum.txt");
+    string Temp => Path.Combine(Folder, "tmp");
+    public string ErrorFile => Path.Combine(Temp, "CodeNestia-setup-error.txt");
 
-    public Sandbox() { Directory.CreateDirectory(Path.Combine(Folder, "tmp")); }
+    public Sandbox() { Directory.CreateDirectory(Temp); }
 
     public int Setup(params string[] args) =>
         Run(Path.Combine(Repo, "001_part", "bin", "Debug", "net48", "CodeNestiaSetup.exe"), ["--desktop", "--quiet", .. args]);
@@ -41,7 +43,7 @@ sealed class Sandbox : IDisposable
         var start = new ProcessStartInfo(Path.Combine(Repo, "stubs", "winfs")) { UseShellExecute = false };
         foreach (string arg in (string[])["mono", program, .. args]) start.ArgumentList.Add(arg);
         start.Environment["XDG_DATA_HOME"] = Data;
-        start.Environment["TMPDIR"] = Path.Combine(Folder, "tmp");
+        start.Environment["TMPDIR"] = Temp;
         start.Environment["CODENESTIA_PORT"] = Port.ToString();
         start.Environment.Remove("DISPLAY");
         using var process = Process.Start(start)!;

@@ -12,7 +12,7 @@ public class SetupTests
         foreach (string file in new[] { "CodeNestia.exe", "CodeNestia.build", "app/yonet.py", "runtime/python.exe" })
             Assert.True(File.Exists(Path.Combine(box.Home, file)), file);
         Assert.Equal(Path.Combine(box.Home, "runtime", "python.exe"), Sandbox.Executable(box.HealthPid()));
-        Assert.Equal(source, File.ReadAllText(Path.Combine(box.Data, "CodeNestia", "Desktop", "source.txt")));
+        Assert.Equal(source, File.ReadAllText(Path.Combine(box.Profile, "source.txt")));
     }
 
     [Fact]
