@@ -14,7 +14,7 @@ sealed class Sandbox : IDisposable
 {
     static readonly string Repo = FindRepo(AppContext.BaseDirectory);
     public readonly string Folder = Directory.CreateTempSubdirectory("codenestia-").FullName;
-    public readonly int Port = FreePort();
+    public int Port = FreePort();
     public string Data => Path.Combine(Folder, "data");
     public string Programs => Path.Combine(Data, "Programs");
     public string Home => Path.Combine(Programs, "CodeNestia");

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 /// <summary>The setup program's jobs S2 to S7 (../shared/JOBS.md), run as a user runs it.</summary>
 public class SetupTests
 {
@@ -63,6 +65,20 @@ public class SetupTests
         Assert.True(File.Exists(Path.Combine(failed, "CodeNestia.build")));
         Assert.False(File.Exists(Path.Combine(failed, "old.txt")));
         Assert.Equal(2, Directory.GetDirectories(box.Programs).Length);
+    }
+
+    [Fact]
+    public void RuntimeThatNeverBecomesReadyIsEnded()
+    {
+        using var box = new Sandbox();
+        box.Port = 999; // listens, but the session address needs a port of 4 or 5 digits
+
+        Assert.Equal(1, box.Setup());
+
+        Assert.Contains("CodeNestia başlatılamadı", File.ReadAllText(box.ErrorFile));
+        using var search = Process.Start("pgrep", ["-f", Path.Combine(box.Home, "app", "yonet.py")])!;
+        search.WaitForExit();
+        Assert.Equal(1, search.ExitCode);
     }
 
     [Fact]

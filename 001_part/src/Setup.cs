@@ -76,7 +76,9 @@ class Setup {
     static string Start(){
         // Waits up to 28 s for Running, then polls Link with no process to watch.
         if(server){ using(ServiceController sc=new ServiceController(Name)){ sc.Start(); sc.WaitForStatus(ServiceControllerStatus.Running,TimeSpan.FromSeconds(28)); } return Host.AwaitReady(true,null); }
-        return Host.AwaitReady(false,Host.Launch(false));
+        // A desktop runtime that never gets ready is ended, so rollback can move its folder and
+        // the original error is the one reported.
+        using(Process process=Host.Launch(false)){ try{ return Host.AwaitReady(false,process); } catch { try{ process.Kill(); process.WaitForExit(); } catch {} throw; } }
     }
     static void Shortcut(string home){
         string folder=Environment.GetFolderPath(server?Environment.SpecialFolder.CommonPrograms:Environment.SpecialFolder.Programs);
