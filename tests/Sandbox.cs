@@ -26,7 +26,7 @@ sealed class Sandbox : IDisposable
     public Sandbox() { Directory.CreateDirectory(Temp); }
 
     public int Setup(params string[] args) =>
-        Run(Path.Combine(Repo, "001_part", "bin", "Debug", "net48", "CodeNestiaSetup.exe"), ["--desktop", "--quiet", .. args]);
+        Run(Path.Combine(Repo, "CodeNestiaSetup", "bin", "Debug", "net48", "CodeNestiaSetup.exe"), ["--desktop", "--quiet", .. args]);
 
     public int Launcher(params string[] args) => Run(Path.Combine(Home, "CodeNestia.exe"), ["--no-browser", .. args]);
 
