@@ -13,7 +13,6 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.ServiceProcess;
 using System.Threading;
-using Microsoft.Win32;
 
 internal class Host : ServiceBase {
     internal static string BasePath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');

@@ -19,7 +19,6 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 class Setup {
     /// <summary>
