@@ -76,7 +76,7 @@ class Host : ServiceBase
             service ? "Service" : "Desktop");
     }
 
-    internal static string Q(string path) { return "\"" + path + "\""; }
+    internal static string Quote(string path) { return "\"" + path + "\""; }
 
     internal static string TextFile(string path)
     {
@@ -159,7 +159,7 @@ class Host : ServiceBase
         string root = Root(service), profile = Profile(service);
         // -B stops Python writing bytecode and -X utf8 enables UTF-8 mode; --no-browser leaves
         // opening the browser to this launcher after verification.
-        string arguments = "-B -X utf8 " + Q(Path.Combine(root, "app", "yonet.py")) + " --no-browser --profile " + Q(profile);
+        string arguments = "-B -X utf8 " + Quote(Path.Combine(root, "app", "yonet.py")) + " --no-browser --profile " + Quote(profile);
         if (service) arguments += " --service";
         else
         {
@@ -167,7 +167,7 @@ class Host : ServiceBase
             // Passed only if the folder exists; the trailing backslash is removed so that it
             // cannot escape the closing quote.
             if (userSource.Length > 0 && Directory.Exists(userSource))
-                arguments += " --source " + Q(Path.GetFullPath(userSource).TrimEnd('\\'));
+                arguments += " --source " + Quote(Path.GetFullPath(userSource).TrimEnd('\\'));
         }
         var start = new ProcessStartInfo(Path.Combine(root, "runtime", "python.exe"), arguments)
         {

@@ -34,7 +34,7 @@ internal class Host : ServiceBase {
     /// data folder; service and desktop use separate Service and Desktop subfolders.
     /// </summary>
     internal static string Profile(bool service){ return Path.Combine(Environment.GetFolderPath(service?Environment.SpecialFolder.CommonApplicationData:Environment.SpecialFolder.LocalApplicationData),Path.GetFileName(Root(service)),service?"Service":"Desktop"); }
-    internal static string Q(string path){ return "\"" + path + "\""; }
+    internal static string Quote(string path){ return "\"" + path + "\""; }
     internal static string TextFile(string path){ return File.Exists(path)?File.ReadAllText(path).Trim():""; }
     internal static string Link(bool service){
         string value=TextFile(Path.Combine(Profile(service),"oturum.txt"));
@@ -73,10 +73,10 @@ internal class Host : ServiceBase {
     }
     internal static Process Launch(bool service){
         string home=Root(service), profile=Profile(service);
-        string args="-B -X utf8 "+Q(Path.Combine(home,"app","yonet.py"))+" --no-browser --profile "+Q(profile);
+        string args="-B -X utf8 "+Quote(Path.Combine(home,"app","yonet.py"))+" --no-browser --profile "+Quote(profile);
         // Desktop mode passes the remembered source folder only if it still exists. Service mode
         // adds --service and redirects stdin so OnStop can send its stop command.
-        if(service) args += " --service"; else { string source=TextFile(Path.Combine(profile,"source.txt")); if(source.Length>0 && Directory.Exists(source)) args += " --source " + Q(Path.GetFullPath(source).TrimEnd('\\')); }
+        if(service) args += " --service"; else { string source=TextFile(Path.Combine(profile,"source.txt")); if(source.Length>0 && Directory.Exists(source)) args += " --source " + Quote(Path.GetFullPath(source).TrimEnd('\\')); }
         return Process.Start(new ProcessStartInfo(Path.Combine(home,"runtime","python.exe"),args){CreateNoWindow=true,UseShellExecute=false,WorkingDirectory=home,RedirectStandardInput=service});
     }
     internal static string AwaitReady(bool service,Process process){
