@@ -1,4 +1,4 @@
-/// <summary>The launcher's jobs L1 to L4 (../shared/JOBS.md), run from its installed folder.</summary>
+/// <summary>The launcher's jobs, run from its installed folder.</summary>
 public class LauncherTests
 {
     [Fact]

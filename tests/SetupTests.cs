@@ -1,6 +1,6 @@
 using System.Diagnostics;
 
-/// <summary>The setup program's jobs S2 to S7 (../shared/JOBS.md), run as a user runs it.</summary>
+/// <summary>The setup program's jobs, run as a user runs it.</summary>
 public class SetupTests
 {
     [Fact]
